@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using PrinterRepairAssistant.Models;
 using PrinterRepairAssistant.SystemApi;
 using PrinterRepairAssistant.Utils;
 

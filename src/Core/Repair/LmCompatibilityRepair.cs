@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using PrinterRepairAssistant.Models;
 using PrinterRepairAssistant.SystemApi;
 using PrinterRepairAssistant.Utils;
 

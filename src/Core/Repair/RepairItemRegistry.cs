@@ -79,6 +79,8 @@ namespace PrinterRepairAssistant.Core.Repair
                 new SpoolerQueueRepair(),
                 new SpoolerPermissionRepair(),
                 new LocalsplPermissionRepair(),
+                new LprPortMonitorRepair(),
+                new PrintPatchRepair(),
                 new PrinterOnlineRepair(),
                 new RestartSpoolerRepair(),
                 new PrintProcessorRepair(),

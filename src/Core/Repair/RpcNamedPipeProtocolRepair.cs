@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using PrinterRepairAssistant.Models;
 using PrinterRepairAssistant.SystemApi;
 using PrinterRepairAssistant.Utils;
 

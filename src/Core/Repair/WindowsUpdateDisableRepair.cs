@@ -95,7 +95,7 @@ namespace PrinterRepairAssistant.Core.Repair
             // Returning early when already disabled keeps an empty backup entry from being
             // recorded for a no-op run.
             if (IsDisabled())
-                return Task.FromResult(Done("Windows 自动更新已是禁用状态，无需修改", changed: false));
+                return Task.FromResult(Done("Windows 自动更新已是禁用状态，无需修改"));
 
             // The session must exist before the original values are captured, because every later
             // Add goes to context.Session.
@@ -155,7 +155,7 @@ namespace PrinterRepairAssistant.Core.Repair
             if (IsDisabled() && allSet)
             {
                 context.Report("Windows 自动更新已禁用");
-                return Task.FromResult(Done("已禁用 Windows 自动更新（策略 NoAutoUpdate=1；wuauserv、WaaSMedicSvc、UsoSvc、dosvc、BITS 已全部禁用）。恢复请在「设置与备份」页回滚，或到「Windows 更新」页选「启用更新」", changed: true));
+                return Task.FromResult(Done("已禁用 Windows 自动更新（策略 NoAutoUpdate=1；wuauserv、WaaSMedicSvc、UsoSvc、dosvc、BITS 已全部禁用）。恢复请在「设置与备份」页回滚，或到「Windows 更新」页选「启用更新」"));
             }
             return Task.FromResult(Failed("禁用未完全生效：策略与服务需都以管理员身份写入成功。请确认以管理员运行后重试，或手动在「Windows 更新设置」中选择禁用"));
         }
