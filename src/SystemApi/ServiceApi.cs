@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using PrinterRepairAssistant.Utils;
 
@@ -26,7 +27,7 @@ namespace PrinterRepairAssistant.SystemApi
                     info.DisplayName = sc.DisplayName;
                     info.Running = status == ServiceControllerStatus.Running;
                     info.RawStatus = status.ToString();
-                    info.StartMode = ToStartMode(sc.StartType);
+                    info.StartMode = ReadStartMode(sc);
                 }
             }
             catch (Exception ex)
@@ -116,9 +117,14 @@ namespace PrinterRepairAssistant.SystemApi
             }
         }
 
-        private static StartMode ToStartMode(ServiceStartMode mode)
+        /// <summary>
+        /// Kept apart from Get so that a runtime without ServiceController.StartType (Mono) fails
+        /// here, inside Get's try, and not when Get itself is compiled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static StartMode ReadStartMode(ServiceController sc)
         {
-            switch (mode)
+            switch (sc.StartType)
             {
                 case ServiceStartMode.Automatic: return StartMode.Auto;
                 case ServiceStartMode.Manual: return StartMode.Manual;

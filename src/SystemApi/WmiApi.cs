@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using PrinterRepairAssistant.Utils;
 
@@ -92,31 +93,42 @@ namespace PrinterRepairAssistant.SystemApi
         /// <summary>Newest events of the print service's Admin log first, at most max.</summary>
         public static List<PrintEventInfo> GetRecentPrintEvents(int max)
         {
-            var list = new List<PrintEventInfo>();
-            try
+            try { return ReadPrintEvents(max); }
+            catch (Exception ex)
             {
-                var query = new EventLogQuery(PrintServiceLog, PathType.LogName) { ReverseDirection = true };
-                using (var reader = new EventLogReader(query))
+                Logger.Warn("读取打印服务日志失败: " + ex.Message);
+                return new List<PrintEventInfo>();
+            }
+        }
+
+        /// <summary>
+        /// Kept apart so that a runtime without the event log reader (Mono) fails inside the
+        /// caller's try, and not when the caller is compiled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static List<PrintEventInfo> ReadPrintEvents(int max)
+        {
+            var list = new List<PrintEventInfo>();
+            var query = new EventLogQuery(PrintServiceLog, PathType.LogName) { ReverseDirection = true };
+            using (var reader = new EventLogReader(query))
+            {
+                EventRecord record;
+                while (list.Count < max && (record = reader.ReadEvent()) != null)
                 {
-                    EventRecord record;
-                    while (list.Count < max && (record = reader.ReadEvent()) != null)
+                    using (record)
                     {
-                        using (record)
+                        string message = SafeDescription(record);
+                        Match m = CodePattern.Match(message);
+                        list.Add(new PrintEventInfo
                         {
-                            string message = SafeDescription(record);
-                            Match m = CodePattern.Match(message);
-                            list.Add(new PrintEventInfo
-                            {
-                                Time = record.TimeCreated ?? DateTime.MinValue,
-                                Level = SafeLevel(record),
-                                ErrorCode = m.Success ? m.Value : string.Empty,
-                                Message = message
-                            });
-                        }
+                            Time = record.TimeCreated ?? DateTime.MinValue,
+                            Level = SafeLevel(record),
+                            ErrorCode = m.Success ? m.Value : string.Empty,
+                            Message = message
+                        });
                     }
                 }
             }
-            catch (Exception ex) { Logger.Warn("读取打印服务日志失败: " + ex.Message); }
             return list;
         }
 
