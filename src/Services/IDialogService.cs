@@ -13,6 +13,6 @@ namespace PrinterRepairAssistant.Services
         void ShowInfo(string title, string message);
         Task ShowErrorAsync(string message);
         /// <summary>返回用户是否点击「确定」。</summary>
-        bool Confirm(string title, string message, string detail);
+        bool Confirm(string title, string message, string detail = null);
     }
 }

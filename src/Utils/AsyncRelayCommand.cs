@@ -22,7 +22,12 @@ namespace PrinterRepairAssistant.Utils
 
         public AsyncRelayCommand(Func<Task> execute) : this(_ => execute()) { }
 
-        public event EventHandler CanExecuteChanged { add { } remove { } }
+        /// <summary>WPF asks CanExecute again whenever it requeries commands.</summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
 
         public bool CanExecute(object parameter) { return _canExecute == null || _canExecute(parameter); }
 

@@ -20,7 +20,16 @@ namespace PrinterRepairAssistant.Utils
 
         public RelayCommand(Action execute) : this(_ => execute()) { }
 
-        public event EventHandler CanExecuteChanged;
+        private EventHandler _canExecuteChanged;
+
+        /// <summary>
+        /// Bound controls are told both by WPF's requery and by RaiseCanExecuteChanged.
+        /// </summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; _canExecuteChanged += value; }
+            remove { CommandManager.RequerySuggested -= value; _canExecuteChanged -= value; }
+        }
 
         public bool CanExecute(object parameter) { return _canExecute == null || _canExecute(parameter); }
 
@@ -31,7 +40,7 @@ namespace PrinterRepairAssistant.Utils
         /// </summary>
         public void RaiseCanExecuteChanged()
         {
-            var handler = CanExecuteChanged;
+            var handler = _canExecuteChanged;
             if (handler != null) UiDispatcher.BeginInvoke(() => handler(this, EventArgs.Empty));
         }
     }

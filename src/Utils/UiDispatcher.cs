@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Windows.Threading;
 
 namespace PrinterRepairAssistant.Utils
@@ -16,14 +17,26 @@ namespace PrinterRepairAssistant.Utils
         public static void Invoke(Action action)
         {
             if (action == null) return;
-            if (_dispatcher == null || _dispatcher.CheckAccess()) action();
-            else _dispatcher.Invoke(action);
+            if (_dispatcher == null) action();
+            else Run(action, true);
         }
 
         public static void BeginInvoke(Action action)
         {
             if (action == null) return;
-            if (_dispatcher == null || _dispatcher.CheckAccess()) action();
+            if (_dispatcher == null) action();
+            else Run(action, false);
+        }
+
+        /// <summary>
+        /// Kept apart so that a runtime whose Dispatcher lacks these members (Mono, where no
+        /// dispatcher is ever set) never compiles them.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Run(Action action, bool wait)
+        {
+            if (_dispatcher.CheckAccess()) action();
+            else if (wait) _dispatcher.Invoke(action);
             else _dispatcher.BeginInvoke(action);
         }
     }

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using PrinterRepairAssistant.Core;
 using PrinterRepairAssistant.Core.Repair;
 using PrinterRepairAssistant.Services;
+using PrinterRepairAssistant.Services.Auth;
 using PrinterRepairAssistant.Utils;
 
 namespace PrinterRepairAssistant.ViewModels

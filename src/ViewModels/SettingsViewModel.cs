@@ -212,7 +212,7 @@ namespace PrinterRepairAssistant.ViewModels
             ErrorCodeRepository.Reload();
             RepairItemRegistry.Reload();
             Raise("KnowledgeSource", "KnowledgeCount");
-            StatusMessage = string.Format("知识库已重载：{0}（{1} 条）", KnowledgeSource, KnowledgeCount);
+            StatusMessage = string.Format("知识库已重载：{0}（{1}）", KnowledgeSource, KnowledgeCount);
         }
 
         /// <summary>
