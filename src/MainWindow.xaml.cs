@@ -86,7 +86,7 @@ namespace PrinterRepairAssistant
                 // be slow.
                 var result = PrinterRepairAssistant.Utils.ProcessRunner.Run(
                     "netsh.exe", "advfirewall firewall show rule name=all verbose", 180000,
-                    captureOutput: true, admin: false);
+                    true, false);
                 // OutputLength is -1 when no output was captured, separating that case from empty
                 // output.
                 Logger.Info("netsh ExitCode={0}, OutputLength={1}, ContainsGrouping={2}",

@@ -84,13 +84,11 @@ namespace PrinterRepairAssistant.ViewModels
             set
             {
                 // Notifications go out only when the selection really changed and is not null.
-                // Clearing the selection leaves CurrentView and CurrentTitle bindings showing the
-                // previous page.
+                // Clearing the selection leaves CurrentView, CurrentTitle and CurrentDescription
+                // bindings showing the previous page.
                 if (Set(ref _selectedNav, value) && value != null)
                 {
-                    // CurrentDescription is derived from the selection too, but it is not in this
-                    // list, so it gets no change notification here.
-                    Raise("CurrentView", "CurrentTitle");
+                    Raise("CurrentView", "CurrentTitle", "CurrentDescription");
                 }
             }
         }
