@@ -7,7 +7,7 @@ namespace PrinterRepairAssistant.Services
 {
     /// <summary>
     /// Checks at intervals that this device is still bound to the logged-in account; when it is
-    /// no longer in the device list, raises Blocked once.
+    /// no longer in the device list, logs out and raises Blocked once.
     /// </summary>
     public class DeviceHeartbeatService
     {
@@ -35,6 +35,8 @@ namespace PrinterRepairAssistant.Services
                 if (devices.Any(d => d.Current)) return;
                 _blockedRaised = true;
                 Logger.Warn("当前设备已不在账号的设备列表中");
+                // Logging out clears the local session, so the next repair is refused.
+                await license.LogoutAsync().ConfigureAwait(false);
                 Blocked?.Invoke(this, EventArgs.Empty);
             }
             catch (Exception ex)

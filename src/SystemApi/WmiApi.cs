@@ -218,13 +218,18 @@ namespace PrinterRepairAssistant.SystemApi
         private static ManagementObject FindPrinter(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            string wql = "SELECT * FROM Win32_Printer WHERE Name='" + name.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
-            using (var searcher = new ManagementObjectSearcher(wql))
+            // WQL takes no parameters, so the name is matched here rather than in the query text.
+            ManagementObject found = null;
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer"))
             using (var results = searcher.Get())
             {
-                foreach (ManagementObject mo in results) return mo;
+                foreach (ManagementObject mo in results)
+                {
+                    if (found == null && string.Equals(Str(mo, "Name"), name, StringComparison.OrdinalIgnoreCase)) found = mo;
+                    else mo.Dispose();
+                }
             }
-            return null;
+            return found;
         }
 
         /// <summary>"\\server\share" or "\\server" gives "server"; anything else gives null.</summary>

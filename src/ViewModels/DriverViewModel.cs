@@ -64,10 +64,13 @@ namespace PrinterRepairAssistant.ViewModels
                 // Sorted by the IsBuiltIn result and then by name; false sorts before true, so
                 // non-built-in drivers come first.
                 var list = WmiApi.GetPrinterDrivers().OrderBy(d => Core.Repair.DriverResidueRepair.IsBuiltIn(d.Name)).ThenBy(d => d.Name).ToList();
+                var packages = DriverStoreApi.EnumDrivers().Where(p => p.IsPrinterRelated).Select(p => p.ToString()).ToList();
                 UiDispatcher.Invoke(() =>
                 {
                     Drivers.Clear();
                     foreach (var d in list) Drivers.Add(new DriverRow(d));
+                    StorePackages.Clear();
+                    foreach (var p in packages) StorePackages.Add(p);
                     // The computed counts only refresh when raised by hand after Drivers changes.
                     Raise("OrphanCount");
                     Raise("SummaryText");

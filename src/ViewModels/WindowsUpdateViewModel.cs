@@ -96,7 +96,7 @@ namespace PrinterRepairAssistant.ViewModels
             if (IsBusy) return;
             if (!AdminGate()) return;
             if (!await LicenseGate.AllowAsync(m => StatusMessage = m)) return;
-            if (!AppServices.Dialogs.Confirm("启用 Windows 自动更新",
+            if (SettingsService.Current.ConfirmBeforeRepair && !AppServices.Dialogs.Confirm("启用 Windows 自动更新",
                     "将删除禁用更新的策略，并把更新相关服务恢复为原来的启动类型。",
                     "改动前会自动备份，可在「设置与备份」页回滚。"))
                 return;
@@ -155,7 +155,7 @@ namespace PrinterRepairAssistant.ViewModels
 
         /// <summary>
         /// The newest start mode that a backup recorded for each update service, leaving out
-        /// "Disabled", which restoring would not enable anything.
+        /// "Disabled", since restoring it would not enable anything.
         /// </summary>
         private static Dictionary<string, StartMode> RecordedModes()
         {

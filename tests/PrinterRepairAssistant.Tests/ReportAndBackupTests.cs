@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using PrinterRepairAssistant.Core;
 using PrinterRepairAssistant.Core.Diagnostics;
 using PrinterRepairAssistant.SystemApi;
@@ -47,11 +48,17 @@ namespace PrinterRepairAssistant.Tests
         [Fact]
         public void Backups_AreListedNewestFirstAndDeleted()
         {
+            var older = BackupManager.Create("较早的备份");
+            BackupManager.Save(older);
+            // Session ids are the time to the second, so the second session waits for the next one.
+            SpinWait.SpinUntil(() => DateTime.Now.ToString("yyyyMMdd_HHmmss") != older.Id, 2000);
             var session = BackupManager.Create("列表测试");
             try
             {
                 session.Add("Info", "一条记录");
                 BackupManager.Save(session);
+                var ids = BackupManager.List().Select(b => b.Id).ToList();
+                Assert.True(ids.IndexOf(session.Id) < ids.IndexOf(older.Id));
                 var listed = BackupManager.List().Single(b => b.Id == session.Id);
                 Assert.Equal(1, listed.Count);
                 Assert.Equal("列表测试", listed.Label);
@@ -61,7 +68,7 @@ namespace PrinterRepairAssistant.Tests
                 Assert.DoesNotContain(BackupManager.List(), b => b.Id == session.Id);
                 Assert.True(BackupManager.Delete(session.Id));
             }
-            finally { BackupManager.Delete(session.Id); }
+            finally { BackupManager.Delete(session.Id); BackupManager.Delete(older.Id); }
         }
     }
 }

@@ -97,6 +97,57 @@ namespace PrinterRepairAssistant.Tests
         }
 
         [Fact]
+        public async Task WindowsUpdatePage_ReportsTheDisableAndItsRollback()
+        {
+            const string au = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
+            var item = Core.Repair.RepairItemRegistry.Find("SYS_WINDOWS_UPDATE_OFF");
+            var ctx = new RepairContext();
+            try
+            {
+                TestEnv.DeleteValue(au, "NoAutoUpdate");
+                var outcome = await item.RepairAsync(ctx);
+                Assert.True(outcome.Success, outcome.Message);
+                Assert.Equal(1, RegistryApi.GetDword(RegHive.HKLM, au, "NoAutoUpdate"));
+
+                var vm = new WindowsUpdateViewModel();
+                await vm.RefreshAsync();
+                Assert.True(vm.IsDisabled);
+                Assert.Equal("系统自动更新：已禁用", vm.StateText);
+
+                Assert.True(RestoreEngine.Rollback(ctx.Session.Id).Success);
+                Assert.Null(RegistryApi.GetValue(RegHive.HKLM, au, "NoAutoUpdate"));
+                await vm.RefreshAsync();
+                Assert.False(vm.IsDisabled);
+                Assert.Equal("系统自动更新：已启用", vm.StateText);
+            }
+            finally
+            {
+                TestEnv.DeleteValue(au, "NoAutoUpdate");
+                if (ctx.Session != null) BackupManager.Delete(ctx.Session.Id);
+            }
+        }
+
+        [Fact]
+        public void DiagnosticsPage_GoFixOpensTheSharePageWithTheEventsFix()
+        {
+            var main = new MainViewModel();
+            var diagnostics = main.Diagnostics;
+            diagnostics.Server = "print-host";
+
+            diagnostics.GoFix(new PrintEventInfo { ErrorCode = "", Message = "未知的打印事件" });
+            Assert.Equal("未匹配: 该日志暂未收录对应修复方案，可执行共享页的通用修复套餐。", _dialogs.Shown.Single());
+            Assert.Same(main.Dashboard, main.CurrentView);
+            Assert.Empty(main.Share.Issues);
+
+            var message = "连接打印机失败，错误 0x00000709。";
+            diagnostics.GoFix(new PrintEventInfo { ErrorCode = "0x00000709", Message = message });
+            Assert.Equal(message, main.Share.ErrorInput);
+            Assert.Equal("print-host", main.Share.TargetServer);
+            Assert.Same(main.Share, main.CurrentView);
+            Assert.True(SpinWait.SpinUntil(() => main.Share.Issues.Any(r => r.RepairId == "0x00000709"), 10000));
+        }
+
+        [Fact]
         public void SettingsPage_ListsBackupsAndReloadsTheKnowledgeBase()
         {
             var session = BackupManager.Create("设置页测试");
