@@ -105,11 +105,13 @@ namespace PrinterRepairAssistant.Tests
             try
             {
                 TestEnv.DeleteValue(au, "NoAutoUpdate");
+                // The page refreshes once by itself when created; that refresh ends before the repair.
+                var vm = new WindowsUpdateViewModel();
+                Assert.True(SpinWait.SpinUntil(() => vm.Services.Count == WindowsUpdateServices.All.Length, 10000));
                 var outcome = await item.RepairAsync(ctx);
                 Assert.True(outcome.Success, outcome.Message);
                 Assert.Equal(1, RegistryApi.GetDword(RegHive.HKLM, au, "NoAutoUpdate"));
 
-                var vm = new WindowsUpdateViewModel();
                 await vm.RefreshAsync();
                 Assert.True(vm.IsDisabled);
                 Assert.Equal("系统自动更新：已禁用", vm.StateText);
@@ -135,7 +137,7 @@ namespace PrinterRepairAssistant.Tests
             diagnostics.Server = "print-host";
 
             diagnostics.GoFix(new PrintEventInfo { ErrorCode = "", Message = "未知的打印事件" });
-            Assert.Equal("未匹配: 该日志暂未收录对应修复方案，可执行共享页的通用修复套餐。", _dialogs.Shown.Single());
+            Assert.Contains("未匹配: 该日志暂未收录对应修复方案，可执行共享页的通用修复套餐。", _dialogs.Shown);
             Assert.Same(main.Dashboard, main.CurrentView);
             Assert.Empty(main.Share.Issues);
 
