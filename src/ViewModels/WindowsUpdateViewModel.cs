@@ -126,14 +126,9 @@ namespace PrinterRepairAssistant.ViewModels
             var recorded = RecordedModes();
             BackupSession session = BackupManager.Create("启用 Windows 自动更新");
 
-            object old = RegistryApi.GetValue(RegHive.HKLM, AuPath, NoAutoUpdate);
-            if (old != null)
-            {
-                session.Add("RegistryValueDeleted", @"已删除值 HKLM\" + AuPath + ":" + NoAutoUpdate)
-                    .Set("hive", "HKLM").Set("path", AuPath).Set("name", NoAutoUpdate)
-                    .Set("kind", old is int ? RegKind.DWord : RegKind.String).Set("value", old);
-                RegistryApi.DeleteValue(RegHive.HKLM, AuPath, NoAutoUpdate);
-            }
+            // The knowledge base's registry-delete step backs the value up before deleting it.
+            StepExecutor.Execute(new Core.Knowledge.RepairStep { Type = "RegistryDelete", Hive = "HKLM", Path = AuPath, Name = NoAutoUpdate },
+                new RepairContext { Session = session });
 
             int failed = 0;
             foreach (string name in WindowsUpdateServices.All)
