@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -13,8 +14,8 @@ using Xunit;
 namespace PrinterRepairAssistant.Tests
 {
     /// <summary>
-    /// Answers every request on localhost with one fixed status and body, like a server that
-    /// refuses.
+    /// Answers every request on localhost with one fixed status and body: a server that refuses,
+    /// or with 200 one that answers every call with the same data.
     /// </summary>
     internal sealed class RefusingServer : IDisposable
     {
@@ -130,6 +131,56 @@ namespace PrinterRepairAssistant.Tests
                 Assert.Equal("已过期", license.Current.BadgeText);
                 Assert.Empty(server.Requests);
             }
+        }
+
+        [Fact]
+        public async Task Heartbeat_LogsOutAndBlocksOnlyWhenThisDeviceIsNoLongerListed()
+        {
+            var previous = AppServices.License;
+            var heartbeat = new DeviceHeartbeatService();
+            int blocked = 0;
+            heartbeat.Blocked += (s, e) => Interlocked.Increment(ref blocked);
+            var beat = typeof(DeviceHeartbeatService).GetMethod("Beat", BindingFlags.NonPublic | BindingFlags.Instance);
+            var beating = typeof(DeviceHeartbeatService).GetField("_beating", BindingFlags.NonPublic | BindingFlags.Instance);
+            Action beatOnce = () =>
+            {
+                beat.Invoke(heartbeat, null);
+                Assert.True(SpinWait.SpinUntil(() => (int)beating.GetValue(heartbeat) == 0, 10000));
+            };
+            const string listed = "{\"code\":0,\"data\":{\"devices\":[{\"deviceId\":\"other\",\"current\":false},{\"deviceId\":\"this\",\"current\":true}]}}";
+            const string unbound = "{\"code\":0,\"data\":{\"devices\":[{\"deviceId\":\"other\",\"current\":false}]}}";
+            try
+            {
+                using (var server = new RefusingServer(200, listed))
+                {
+                    SettingsService.Current.ApiBaseUrl = server.Url;
+                    new AuthTokenStore().Save(new CachedSession
+                    {
+                        AccessToken = "token",
+                        RefreshToken = "refresh",
+                        UserAccount = "13800000000",
+                        SubscriptionExpiresAtUtc = DateTime.UtcNow.AddDays(20)
+                    });
+                    var license = new LicenseService();
+                    await license.InitializeAsync();
+                    Assert.Equal(LicenseState.Active, license.Current.State);
+                    AppServices.License = license;
+
+                    beatOnce();
+                    Assert.Equal(0, blocked);
+                    Assert.Equal(LicenseState.Active, license.Current.State);
+                    Assert.True(new AuthTokenStore().Load().HasToken);
+                }
+                using (var server = new RefusingServer(200, unbound))
+                {
+                    SettingsService.Current.ApiBaseUrl = server.Url;
+                    beatOnce();
+                    Assert.Equal(1, blocked);
+                    Assert.Equal(LicenseState.Anonymous, AppServices.License.Current.State);
+                    Assert.False(new AuthTokenStore().Load().HasToken);
+                }
+            }
+            finally { AppServices.License = previous; }
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -94,6 +96,35 @@ namespace PrinterRepairAssistant.Tests
                 Assert.Equal(LicenseState.Anonymous, AppServices.License.Current.State);
             }
             finally { TestEnv.DeleteValue(lsa, "LimitBlankPasswordUse"); }
+        }
+
+        [Fact]
+        public async Task DriverPage_ListsThePrinterPackagesOfTheDriverStore()
+        {
+            // A stand-in pnputil.exe first on PATH prints two printer packages and one other.
+            string bin = Path.Combine(Path.GetTempPath(), "pra-bin-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            string pnputil = Path.Combine(bin, "pnputil.exe");
+            File.WriteAllText(pnputil, "#!/bin/sh\ncat <<'EOF'\nMicrosoft PnP Utility\n\n" +
+                "Published Name:     oem1.inf\nOriginal Name:      hpprn.inf\nProvider Name:      HP\nClass Name:         Printers\n\n" +
+                "Published Name:     oem2.inf\nOriginal Name:      cnscan.inf\nProvider Name:      Canon\nClass Name:         Imaging devices\n\n" +
+                "Published Name:     oem3.inf\nOriginal Name:      netwifi.inf\nProvider Name:      Intel\nClass Name:         Net\nEOF\n");
+            Process.Start("chmod", "+x " + pnputil).WaitForExit();
+            string path = System.Environment.GetEnvironmentVariable("PATH");
+            System.Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            try
+            {
+                // The page loads once by itself when created; that load ends before the refresh.
+                var vm = new DriverViewModel();
+                Assert.True(SpinWait.SpinUntil(() => vm.StorePackages.Count == 2, 10000));
+                await vm.LoadAsync();
+                Assert.Equal(new[] { "oem1.inf  HP  Printers", "oem2.inf  Canon  Imaging devices" }, vm.StorePackages);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(bin, true);
+            }
         }
 
         [Fact]
