@@ -16,11 +16,13 @@ namespace PrinterRepairAssistant.Core
     {
         public static BackupSession Create(string label)
         {
-            // The id is the local time to the second, e.g. "20240102_030405", so two sessions
-            // created in the same second share one folder and manifest.
+            // The id is the local time to the second, e.g. "20240102_030405"; a second session
+            // created in the same second gets a "_2", "_3", ... suffix and a folder of its own.
+            string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss"), id = stamp;
+            for (int n = 2; Directory.Exists(Path.Combine(AppPaths.Backups, id)); n++) id = stamp + "_" + n;
             var session = new BackupSession
             {
-                Id = DateTime.Now.ToString("yyyyMMdd_HHmmss"),
+                Id = id,
                 CreatedAt = DateTime.Now,
                 Label = label,
                 AppVersion = VersionInfo.Display

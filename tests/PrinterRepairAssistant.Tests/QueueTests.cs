@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using PrinterRepairAssistant.Core;
 using PrinterRepairAssistant.Core.Repair;
 using PrinterRepairAssistant.SystemApi;
+using PrinterRepairAssistant.Utils;
 using Xunit;
 
 namespace PrinterRepairAssistant.Tests
@@ -37,6 +39,22 @@ namespace PrinterRepairAssistant.Tests
                 Directory.Delete(spool, true);
                 if (ctx.Session != null) BackupManager.Delete(ctx.Session.Id);
             }
+        }
+
+        [Fact]
+        public void ClearQueue_StartsTheSpoolerAgainWhenTheBackupFolderCannotBeMade()
+        {
+            var started = new List<string>();
+            Logger.Subscribe(e => { lock (started) if (e.Message.StartsWith("服务 Spooler 未能启动")) started.Add(e.Message); });
+            var ctx = new RepairContext { Session = BackupManager.Create("队列备份失败") };
+            try
+            {
+                // A file where the backup folder of the queue files goes makes its creation throw.
+                File.WriteAllText(Path.Combine(ctx.Session.RootPath, "queue_files"), "");
+                Assert.ThrowsAny<IOException>(() => RepairItemRegistry.Find("SERVICE_QUEUE").RepairAsync(ctx).GetAwaiter().GetResult());
+                lock (started) Assert.Single(started);
+            }
+            finally { BackupManager.Delete(ctx.Session.Id); }
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using PrinterRepairAssistant.Core;
 using PrinterRepairAssistant.Core.Diagnostics;
 using PrinterRepairAssistant.SystemApi;
@@ -49,14 +48,16 @@ namespace PrinterRepairAssistant.Tests
         public void Backups_AreListedNewestFirstAndDeleted()
         {
             var older = BackupManager.Create("较早的备份");
+            older.Add("Info", "较早的记录");
             BackupManager.Save(older);
-            // Session ids are the time to the second, so the second session waits for the next one.
-            SpinWait.SpinUntil(() => DateTime.Now.ToString("yyyyMMdd_HHmmss") != older.Id, 2000);
+            // Created within the same second, the second session still gets a folder of its own.
             var session = BackupManager.Create("列表测试");
             try
             {
                 session.Add("Info", "一条记录");
                 BackupManager.Save(session);
+                Assert.NotEqual(older.Id, session.Id);
+                Assert.Equal("较早的记录", BackupManager.Load(older.Id).Entries.Single().Description);
                 var ids = BackupManager.List().Select(b => b.Id).ToList();
                 Assert.True(ids.IndexOf(session.Id) < ids.IndexOf(older.Id));
                 var listed = BackupManager.List().Single(b => b.Id == session.Id);

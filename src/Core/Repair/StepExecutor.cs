@@ -74,8 +74,8 @@ namespace PrinterRepairAssistant.Core.Repair
                     state.Description = string.Format("注册表 {0}\\{1:20} \\ {2}", RegistryApi.HiveName(hive), path, step.Name);
                     object current = RegistryApi.GetValue(hive, path, Resolve(step.Name, context));
                     state.Actual = current == null ? "不存在" : Convert.ToString(current);
-                    state.Expect = step.Value;
-                    state.Applied = CompareValue(current, step.Value, step.Kind);
+                    state.Expect = Resolve(step.Value, context);
+                    state.Applied = CompareValue(current, state.Expect, step.Kind);
                     break;
                 }
                 case "registrydelete":
@@ -388,8 +388,7 @@ if ($a) { 'SHAOK' } else { 'NOEVERYONE' }
                         session.Add("RegistryValue", string.Format("注册表 {0}\\{1}:{2}", RegistryApi.HiveName(hive), path, name))
                                .Set("hive", RegistryApi.HiveName(hive)).Set("path", path).Set("name", name)
                                .Set("kind", kind).Set("value", oldValue).Set("existed", oldValue != null);
-                        // Value placeholders are resolved here, while Evaluate compares against
-                        // the unresolved step.Value.
+                        // Value placeholders are resolved here, as Evaluate resolves them too.
                         RegistryApi.SetValue(hive, path, name, Resolve(step.Value, context), kind);
                         context.Report(string.Format("已设置 {0}\\{1}: {2} = {3}", RegistryApi.HiveName(hive), path, name, Resolve(step.Value, context)));
                         return true;
@@ -693,15 +692,19 @@ icacls $path /grant *S-1-1-0:(OI)(CI)(RX) /T /C /Q | Out-Null
         {
             BackupSession session = context.Session;
             // The Spooler service is stopped before the queue files are snapshotted and restarted
-            // after.
+            // after, also when the snapshot throws.
             ServiceApi.Stop("Spooler", 45000);
-            // The backup directory is derived from a session file name with "_files" appended.
-            string spoolDir = session.NewFile("queue") + "_files";
-            Directory.CreateDirectory(spoolDir);
-            int count = SpoolApi.SnapshotQueueFiles(spoolDir);
-            session.Add("QueueFiles", "打印队列后台文件（" + count + " 个）")
-                   .Set("dir", spoolDir).Set("count", count);
-            ServiceApi.Start("Spooler", 30000);
+            int count;
+            try
+            {
+                // The backup directory is derived from a session file name with "_files" appended.
+                string spoolDir = session.NewFile("queue") + "_files";
+                Directory.CreateDirectory(spoolDir);
+                count = SpoolApi.SnapshotQueueFiles(spoolDir);
+                session.Add("QueueFiles", "打印队列后台文件（" + count + " 个）")
+                       .Set("dir", spoolDir).Set("count", count);
+            }
+            finally { ServiceApi.Start("Spooler", 30000); }
             context.Report(string.Format("已备份并清空闲置后台文件 {0} 个", count));
             return true;
         }

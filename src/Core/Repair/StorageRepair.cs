@@ -31,10 +31,10 @@ namespace PrinterRepairAssistant.Core.Repair
             var bad = new System.Collections.Generic.List<PrinterInfo>();
             foreach (var p in printers)
             {
-                // Flags a printer when the processor is not winprint or the data type is empty; a
-                // non-RAW data type alone is not flagged here.
+                // Flags a printer when the processor is not winprint or the data type is empty or
+                // not RAW.
                 if (string.IsNullOrEmpty(p.PrintProcessor) || !string.Equals(p.PrintProcessor, "winprint", System.StringComparison.OrdinalIgnoreCase)
-                    || string.IsNullOrEmpty(p.DataType))
+                    || !string.Equals(p.DataType, "RAW", System.StringComparison.OrdinalIgnoreCase))
                 {
                     bad.Add(p);
                 }
@@ -193,6 +193,7 @@ namespace PrinterRepairAssistant.Core.Repair
 
             // The spooler must be stopped before its keys are deleted; it waits up to 60 seconds.
             ServiceApi.Stop("Spooler", 60000);
+            bool cleared = false;
             try
             {
                 using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers", true))
@@ -204,6 +205,7 @@ namespace PrinterRepairAssistant.Core.Repair
                     }
                 }
                 context.Report("已清空所有打印机对象");
+                cleared = true;
             }
             catch (System.Exception ex)
             {
@@ -212,7 +214,7 @@ namespace PrinterRepairAssistant.Core.Repair
 
             StepExecutor.ClearSpoolInternal(context);
             BackupManager.Save(context.Session);
-            return Task.FromResult(Done("打印子系统已重置，请重新添加打印机", true));
+            return Task.FromResult(cleared ? Done("打印子系统已重置，请重新添加打印机", true) : Failed("清空打印机对象失败，打印子系统未重置"));
         }
     }
 
