@@ -71,9 +71,8 @@ namespace PrinterRepairAssistant.SystemApi
         {
             string t = Bare(target);
             if (string.IsNullOrEmpty(t)) return false;
-            // Only the password is quoted. A target or user containing spaces would split into
-            // separate arguments.
-            string args = $"/add:{t} /user:{user} /pass:\"{(password ?? string.Empty)}\"";
+            // The user and the password are quoted, so a user name with spaces stays one argument.
+            string args = $"/add:{t} /user:\"{user}\" /pass:\"{(password ?? string.Empty)}\"";
             CommandResult r = ProcessRunner.Run("cmdkey.exe", args, 30000, true, false);
             if (r.Success) Logger.Info("已添加凭据: {0} ({1})", t, user);
             else Logger.Warn("添加凭据失败: " + t + " -> " + r.Output);

@@ -25,11 +25,11 @@ namespace PrinterRepairAssistant.SystemApi
         public static List<DriverPackageInfo> EnumDrivers()
         {
             var list = new List<DriverPackageInfo>();
-            string args = OsInfo.IsWin7OrBelow ? "/enum-drivers" : "/enum-drivers";
+            string args = OsInfo.IsWin7OrBelow ? "-e" : "/enum-drivers";
             CommandResult r = ProcessRunner.Run("pnputil.exe", args, 180000, true, true);
-            // The legacy -e switch is tried only when the first run both failed and printed
-            // nothing.
-            if (!r.Success && string.IsNullOrWhiteSpace(r.Output))
+            // The legacy -e switch is tried when the first run failed, e.g. printing the usage text
+            // of a utility without /enum-drivers, or printed nothing.
+            if (!r.Success || string.IsNullOrWhiteSpace(r.Output))
                 r = ProcessRunner.Run("pnputil.exe", "-e", 180000, true, true);
             if (string.IsNullOrWhiteSpace(r.Output)) return list;
 
@@ -113,7 +113,7 @@ namespace PrinterRepairAssistant.SystemApi
             string p = (d.Provider ?? string.Empty).ToLowerInvariant();
             // Matching is by substring and case-insensitive, so a short vendor such as "hp" can
             // also match unrelated provider names.
-            if (c.Contains("printer") || c.Contains("prinqueues")) return true;
+            if (c.Contains("printer") || c.Contains("printqueue")) return true;
             string[] vendors = { "hp", "canon", "epson", "brother", "xerox", "fuji", "kyocera", "lexmark", "lenovo", "ricoh", "panasonic", "sharp" };
             foreach (var v in vendors) if (p.Contains(v)) return true;
             return false;

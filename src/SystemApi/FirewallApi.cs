@@ -232,11 +232,10 @@ namespace PrinterRepairAssistant.SystemApi
                 return false;
             }
 
-            // Because n/m counts matches to the requested state, the cached value is true when all
-            // rules match that request. For a disable request this caches true even though the
-            // group is now off, until the caches are cleared.
-            CachePs(rawGroup, value);
-            return value == enable;
+            // n/m counts the rules in the requested state, so true means the group is now in that
+            // state; otherwise its state is unknown and no cached state is kept for it.
+            if (value == true) CachePs(rawGroup, enable); else _psCache?.Remove(rawGroup);
+            return value == true;
         }
 
         /// <summary>从输出中解析 RESULT:n/m 形式的行，ERR/NONE/格式异常返回 null</summary>

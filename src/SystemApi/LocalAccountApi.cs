@@ -137,10 +137,10 @@ namespace PrinterRepairAssistant.SystemApi
         public static bool SetPasswordNeverExpires(string account, bool never)
         {
             var ps = ProcessRunner.RunPowerShell(
-                "$ErrorActionPreference='SilentlyContinue';$u = Get-LocalUser -Name '" + PsLiteral(account) + "' -ErrorAction SilentlyContinue;if ($u -ne $null) { Set-LocalUser -Name '" + PsLiteral(account) + "' -PasswordNeverExpires " + (never ? "$true" : "$false") + "; 'OK' } else { 'NONE' }",
+                "$ErrorActionPreference='SilentlyContinue';$u = Get-LocalUser -Name '" + PsLiteral(account) + "' -ErrorAction SilentlyContinue;if ($u -ne $null) { Set-LocalUser -Name '" + PsLiteral(account) + "' -PasswordNeverExpires " + (never ? "$true" : "$false") + " -ErrorAction Stop; 'OK' } else { 'NONE' }",
                 60000);
-            // Any output containing OK counts as success. A NONE result or a Set-LocalUser error
-            // under SilentlyContinue falls back to WMIC.
+            // Any output containing OK counts as success. A NONE result or a Set-LocalUser error,
+            // which stops the script before OK, falls back to WMIC.
             var ok = ps.Success && ps.Output.IndexOf("OK", StringComparison.OrdinalIgnoreCase) >= 0;
             if (ok)
             {
@@ -257,16 +257,16 @@ namespace PrinterRepairAssistant.SystemApi
 
             var r = ProcessRunner.RunPowerShell(
                 "$ErrorActionPreference='SilentlyContinue';"
-                + "Set-SmbServerConfiguration -EnableSMB1Protocol $true -Force -ErrorAction SilentlyContinue;"
+                + "Set-SmbServerConfiguration -EnableSMB1Protocol $true -Force -ErrorAction Stop;"
                 + "$f = Get-WindowsOptionalFeature -Online -FeatureName SMB1Protocol -ErrorAction SilentlyContinue;"
                 + "if ($f -and $f.State -ne 'Enabled') { "
-                + " Enable-WindowsOptionalFeature -Online -FeatureName SMB1Protocol -All -NoRestart -ErrorAction SilentlyContinue | Out-Null;"
+                + " Enable-WindowsOptionalFeature -Online -FeatureName SMB1Protocol -All -NoRestart -ErrorAction Stop | Out-Null;"
                 + "};"
                 + "$c = Get-SmbClientConfiguration -ErrorAction SilentlyContinue;"
                 + "if ($c) { Set-SmbClientConfiguration -EnableInsecureGuestLogons $true -Force -ErrorAction SilentlyContinue }",
                 300000);
 
-            // PowerShell 失败时改用 dism.exe
+            // PowerShell 失败时改用 dism.exe（服务器配置或功能启用出错会中止脚本，使其失败）
             if (!r.Success)
             {
                 Logger.Info("PowerShell 启用 SMB1 未成功，改用 dism.exe 重试");

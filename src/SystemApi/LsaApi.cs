@@ -113,8 +113,8 @@ namespace PrinterRepairAssistant.SystemApi
                         bytes[bytes.Length - 3] = 0x01;
                         bytes[bytes.Length - 2] = 0x00;
                         bytes[bytes.Length - 1] = 0x00;
-                        // The sub-authority count byte is never raised, so this depends on the
-                        // SecurityIdentifier constructor's handling of the extra bytes.
+                        // The sub-authority count (byte 1) is raised so the appended RID is read.
+                        bytes[1]++;
                         return new SecurityIdentifier(bytes, 0).Value;
                     }
                 }

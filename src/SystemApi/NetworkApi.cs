@@ -106,7 +106,8 @@ namespace PrinterRepairAssistant.SystemApi
             {
                 var line = raw.TrimEnd('\r');
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                // 表头/分隔线/总结行
+                // 标题行/表头/分隔线/总结行
+                if (line.StartsWith("Shared resources at", StringComparison.OrdinalIgnoreCase) || line.StartsWith("在 \\\\")) continue;
                 if (line.StartsWith("共享名", StringComparison.OrdinalIgnoreCase)) continue;
                 if (line.StartsWith("Share name", StringComparison.OrdinalIgnoreCase)) continue;
                 if (line.StartsWith("命令成功", StringComparison.OrdinalIgnoreCase)) continue;

@@ -103,7 +103,8 @@ namespace PrinterRepairAssistant.SystemApi
         {
             if (sd == null) return false;
             var dacl = sd.DiscretionaryAcl;
-            if (dacl == null) return false;
+            // No DACL grants everyone full access, printing included.
+            if (dacl == null) return true;
             var world = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             for (int i = 0; i < dacl.Count; i++)
             {
@@ -162,8 +163,7 @@ namespace PrinterRepairAssistant.SystemApi
 
                 if (HasEveryonePrint(sd)) return true;
 
-                // When there is no DACL, a fresh one is built, so the result holds only the
-                // Everyone ACE.
+                // A descriptor without a DACL already grants printing and returned above.
                 var dacl = sd.DiscretionaryAcl ?? new RawAcl(GenericAcl.AclRevision, 4);
                 var world = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 var newAce = new CommonAce(

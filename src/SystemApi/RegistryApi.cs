@@ -93,7 +93,7 @@ namespace PrinterRepairAssistant.SystemApi
                 else
                 {
                     // 自动推断
-                    k.SetValue(name, ConvertValue(value, GuessKind(value)));
+                    k.SetValue(name, ConvertValue(value, GuessKind(value)), ToNative(GuessKind(value)));
                 }
             }
         }
@@ -150,7 +150,9 @@ namespace PrinterRepairAssistant.SystemApi
                         ? WindowsIdentity.GetCurrent().User
                         : (new NTAccount(account)).Translate(typeof(SecurityIdentifier)) as SecurityIdentifier;
 
-                    var ac = key.GetAccessControl(AccessControlSections.All);
+                    // Only the sections that are changed are read; the audit section would need
+                    // a privilege that is not requested.
+                    var ac = key.GetAccessControl(AccessControlSections.Access | AccessControlSections.Owner);
                     var rule = new RegistryAccessRule(sid, RegistryRights.FullControl,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.None, AccessControlType.Allow);

@@ -73,8 +73,9 @@ namespace PrinterRepairAssistant.Utils
                         try { p.Kill(); } catch { }
                         p.WaitForExit(3000);
                     }
-                    // 异步事件完成后再读取输出，避免尾部日志丢失
-                    p.WaitForExit();
+                    // 异步事件完成后再读取输出，避免尾部日志丢失；超时后不再无限等待，
+                    // 因为仍持有输出管道的子进程会让它永不返回
+                    else p.WaitForExit();
                     // If the process fails to start or ExitCode cannot be read, the catch below
                     // sets -1 and puts the message in Error.
                     rr.ExitCode = p.ExitCode;
@@ -93,8 +94,8 @@ namespace PrinterRepairAssistant.Utils
 
         public static CommandResult RunCmd(string command, int timeoutMs = 60000)
         {
-            // Inner quotes are doubled so the whole command stays one quoted argument to cmd /c.
-            return Run("cmd.exe", "/c \"" + command.Replace("\"", "\"\"") + "\"", timeoutMs, true);
+            // cmd /c strips the outer quotes and keeps the inner ones as they are.
+            return Run("cmd.exe", "/c \"" + command + "\"", timeoutMs, true);
         }
 
         public static CommandResult RunPowerShell(string script, int timeoutMs = 180000)

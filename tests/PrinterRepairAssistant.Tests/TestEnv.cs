@@ -37,5 +37,28 @@ namespace PrinterRepairAssistant.Tests
         {
             RegistryApi.SetValue(RegHive.HKLM, path, name, value, RegKind.DWord);
         }
+
+        /// <summary>
+        /// Puts a shell script named after a Windows command first on PATH; disposing restores
+        /// PATH and deletes the script.
+        /// </summary>
+        public static IDisposable FakeCommand(string name, string script)
+        {
+            string bin = Path.Combine(Path.GetTempPath(), "pra-bin-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            string file = Path.Combine(bin, name);
+            File.WriteAllText(file, "#!/bin/sh\n" + script);
+            System.Diagnostics.Process.Start("chmod", "+x " + file).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            return new Restore(() => { Environment.SetEnvironmentVariable("PATH", path); Directory.Delete(bin, true); });
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action _undo;
+            public Restore(Action undo) { _undo = undo; }
+            public void Dispose() { _undo(); }
+        }
     }
 }

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -102,28 +100,26 @@ namespace PrinterRepairAssistant.Tests
         public async Task DriverPage_ListsThePrinterPackagesOfTheDriverStore()
         {
             // A stand-in pnputil.exe first on PATH prints two printer packages and one other.
-            string bin = Path.Combine(Path.GetTempPath(), "pra-bin-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(bin);
-            string pnputil = Path.Combine(bin, "pnputil.exe");
-            File.WriteAllText(pnputil, "#!/bin/sh\ncat <<'EOF'\nMicrosoft PnP Utility\n\n" +
+            string packages = "cat <<'EOF'\nMicrosoft PnP Utility\n\n" +
                 "Published Name:     oem1.inf\nOriginal Name:      hpprn.inf\nProvider Name:      HP\nClass Name:         Printers\n\n" +
                 "Published Name:     oem2.inf\nOriginal Name:      cnscan.inf\nProvider Name:      Canon\nClass Name:         Imaging devices\n\n" +
-                "Published Name:     oem3.inf\nOriginal Name:      netwifi.inf\nProvider Name:      Intel\nClass Name:         Net\nEOF\n");
-            Process.Start("chmod", "+x " + pnputil).WaitForExit();
-            string path = System.Environment.GetEnvironmentVariable("PATH");
-            System.Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-            try
+                "Published Name:     oem3.inf\nOriginal Name:      netwifi.inf\nProvider Name:      Intel\nClass Name:         Net\nEOF\n";
+            var expected = new[] { "oem1.inf  HP  Printers", "oem2.inf  Canon  Imaging devices" };
+            DriverViewModel vm;
+            using (TestEnv.FakeCommand("pnputil.exe", packages))
             {
                 // The page loads once by itself when created; that load ends before the refresh.
-                var vm = new DriverViewModel();
+                vm = new DriverViewModel();
                 Assert.True(SpinWait.SpinUntil(() => vm.StorePackages.Count == 2, 10000));
                 await vm.LoadAsync();
-                Assert.Equal(new[] { "oem1.inf  HP  Printers", "oem2.inf  Canon  Imaging devices" }, vm.StorePackages);
+                Assert.Equal(expected, vm.StorePackages);
             }
-            finally
+            // An older pnputil prints its usage for /enum-drivers and lists the packages with -e.
+            using (TestEnv.FakeCommand("pnputil.exe", "[ \"$1\" = -e ] || { echo 'Usage: pnputil.exe -e'; exit 1; }\n" + packages))
             {
-                System.Environment.SetEnvironmentVariable("PATH", path);
-                Directory.Delete(bin, true);
+                vm.StorePackages.Clear();
+                await vm.LoadAsync();
+                Assert.Equal(expected, vm.StorePackages);
             }
         }
 
