@@ -35,6 +35,7 @@ namespace PrinterRepairAssistant.ViewModels
         private int _countdown;
         private string _qrTicket;
         private string _qrContent;
+        private bool _polling;
 
         public AuthViewModel()
         {
@@ -217,17 +218,19 @@ namespace PrinterRepairAssistant.ViewModels
 
             // Once the countdown reaches zero polling stops, so an expired QR code is never polled
             // again until RefreshQrAsync sets a new countdown. A null ticket also skips polling.
-            if (Countdown == 0 || string.IsNullOrEmpty(_qrTicket))
+            if (Countdown == 0 || string.IsNullOrEmpty(_qrTicket) || _polling)
                 return;
 
-            // Fire-and-forget: the tick does not wait for the poll, so a slow response can overlap
-            // the next tick's poll, and its exceptions are caught inside PollOnceAsync.
+            // Fire-and-forget: the tick does not wait for the poll, and ticks while it runs start
+            // none, so a slow response never overlaps another; its exceptions are caught inside
+            // PollOnceAsync.
             _ = PollOnceAsync();
         }
 
         /// <summary>每秒轮询一次扫码确认状态。</summary>
         private async Task PollOnceAsync()
         {
+            _polling = true;
             try
             {
                 var status = await AppServices.License.PollQrAsync(_qrTicket);
@@ -253,6 +256,10 @@ namespace PrinterRepairAssistant.ViewModels
             catch (Exception ex)
             {
                 Logger.Warn("轮询扫码状态失败: " + ex.Message);
+            }
+            finally
+            {
+                _polling = false;
             }
         }
 

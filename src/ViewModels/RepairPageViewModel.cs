@@ -240,15 +240,17 @@ namespace PrinterRepairAssistant.ViewModels
             try
             {
                 // One backup session covers the whole batch, labelled with the page type name
-                // minus "ViewModel" and the number of rows. It is saved once, after the loop.
+                // minus "ViewModel" and the number of rows. It is saved after the loop, or when the
+                // batch is cancelled.
                 BackupSession session = BackupManager.Create(GetType().Name.Replace("ViewModel", string.Empty) + " · 批量修复 " + rows.Count + " 项");
                 var progress = new Progress<string>(m => UiDispatcher.BeginInvoke(() => StatusMessage = m));
                 await Task.Run(() =>
                 {
                     foreach (IssueRow row in rows)
                     {
-                        // Cancelling between rows throws out of Task.Run before Save runs, so
-                        // changes already made in this batch are not saved to the backup.
+                        // Cancelling between rows saves the changes already made in this batch to
+                        // the backup, then throws out of Task.Run.
+                        if (_cts.Token.IsCancellationRequested) BackupManager.Save(session);
                         _cts.Token.ThrowIfCancellationRequested();
                         var ctx = NewContext(progress, _cts.Token);
                         ctx.Session = session;
@@ -258,10 +260,10 @@ namespace PrinterRepairAssistant.ViewModels
                             UiDispatcher.Invoke(() => { row.IsFixed = outcome.Success; row.Result = outcome.Message; });
 
                             // After each repair the item is checked again. The row counts as fixed
-                            // if that check finds nothing or if the repair itself reported
-                            // success.
+                            // only if that check finds nothing, even when the repair itself
+                            // reported success.
                             IssueItem recheck = row.Item.CheckAsync(NewContext(progress, _cts.Token)).GetAwaiter().GetResult();
-                            UiDispatcher.Invoke(() => row.IsFixed = recheck == null || outcome.Success);
+                            UiDispatcher.Invoke(() => row.IsFixed = recheck == null);
                         }
                         catch (Exception ex)
                         {
@@ -322,8 +324,8 @@ namespace PrinterRepairAssistant.ViewModels
                     // Only single runs set a target printer; batch contexts leave it null.
                     ctx.TargetPrinter = targetPrinter;
                     RepairOutcome outcome = item.RepairAsync(ctx).GetAwaiter().GetResult();
-                    // ctx.Session is never assigned on this path, so Save receives whatever value
-                    // the context holds by default.
+                    // The item creates its own backup session in ctx.Session, and it is saved
+                    // here.
                     BackupManager.Save(ctx.Session);
                     UiDispatcher.Invoke(() => StatusMessage = outcome.Message);
                     if (!outcome.Success)
