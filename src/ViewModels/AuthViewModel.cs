@@ -256,6 +256,13 @@ namespace PrinterRepairAssistant.ViewModels
             catch (Exception ex)
             {
                 Logger.Warn("轮询扫码状态失败: " + ex.Message);
+                // While the window is open the timer is off only when a confirmed auth was being
+                // accepted: that failure is shown and the code expires, so the user refreshes it.
+                if (!_timer.IsEnabled)
+                {
+                    ErrorText = "登录失败：" + ex.Message;
+                    Countdown = 0;
+                }
             }
             finally
             {

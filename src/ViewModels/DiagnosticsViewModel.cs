@@ -241,7 +241,7 @@ namespace PrinterRepairAssistant.ViewModels
                 // Creates the reports folder when missing, so Explorer never opens on a path that
                 // does not exist.
                 if (!Directory.Exists(path)) Directory.CreateDirectory(path);
-                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = path });
+                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = path })?.Dispose();
             }
             catch (Exception ex) { Logger.Warn("打开目录失败: " + ex.Message); }
         }

@@ -140,7 +140,7 @@ namespace PrinterRepairAssistant.ViewModels
         private static void OpenFolder(string path)
         {
             // Unlike the diagnostics page, a missing folder is not created; nothing opens.
-            try { if (System.IO.Directory.Exists(path)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = "explorer.exe", Arguments = path }); }
+            try { if (System.IO.Directory.Exists(path)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = "explorer.exe", Arguments = path })?.Dispose(); }
             catch (Exception ex) { Logger.Warn("打开失败: " + ex.Message); }
         }
     }

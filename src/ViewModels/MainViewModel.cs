@@ -211,7 +211,7 @@ namespace PrinterRepairAssistant.ViewModels
                     // path rather than failing on a folder that does not exist.
                     System.IO.Directory.CreateDirectory(path);
                 }
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", path));
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", path))?.Dispose();
             }
             catch (Exception ex)
             {

@@ -43,8 +43,10 @@ namespace PrinterRepairAssistant.ViewModels
             RefreshStatusCommand = new AsyncRelayCommand(o => LoadStatusAsync());
 
             // This call is not awaited. The constructor returns at once while printers and
-            // services load on a worker thread, so both lists start out empty.
-            LoadStatusAsync();
+            // services load on a worker thread, so both lists start out empty. A failed load is
+            // logged, as the refresh command logs it.
+            LoadStatusAsync().ContinueWith(t => Logger.Error("加载打印机与服务状态失败", t.Exception.GetBaseException()),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public ObservableCollection<PrinterRow> Printers { get; private set; }
@@ -121,7 +123,7 @@ namespace PrinterRepairAssistant.ViewModels
         {
             try
             {
-                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = path });
+                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = path })?.Dispose();
             }
             catch (System.Exception ex)
             {

@@ -239,7 +239,7 @@ namespace PrinterRepairAssistant.ViewModels
                 {
                     System.IO.Directory.CreateDirectory(path);
                 }
-                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = path });
+                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = path })?.Dispose();
             }
             catch (Exception ex)
             {
