@@ -52,7 +52,7 @@ namespace PrinterRepairAssistant.Utils
                 StandardErrorEncoding = Encoding.Default
             };
             if (log) Logger.Debug("执行: " + file + " " + args);
-            var rr = new CommandResult();
+            var result = new CommandResult();
             try
             {
                 using (var p = new Process { StartInfo = psi })
@@ -69,7 +69,7 @@ namespace PrinterRepairAssistant.Utils
                     // A timeout of zero or less falls back to 60 seconds.
                     if (!p.WaitForExit(timeoutMs <= 0 ? 60000 : timeoutMs))
                     {
-                        rr.TimedOut = true;
+                        result.TimedOut = true;
                         try { p.Kill(); } catch { }
                         p.WaitForExit(3000);
                     }
@@ -78,18 +78,18 @@ namespace PrinterRepairAssistant.Utils
                     else p.WaitForExit();
                     // If the process fails to start or ExitCode cannot be read, the catch below
                     // sets -1 and puts the message in Error.
-                    rr.ExitCode = p.ExitCode;
-                    rr.Output = stdout.ToString();
-                    rr.Error = stderr.ToString();
+                    result.ExitCode = p.ExitCode;
+                    result.Output = stdout.ToString();
+                    result.Error = stderr.ToString();
                 }
             }
             catch (Exception ex)
             {
-                rr.ExitCode = -1;
-                rr.Error = ex.Message;
+                result.ExitCode = -1;
+                result.Error = ex.Message;
             }
-            if (log) Logger.Debug("结果: " + rr);
-            return rr;
+            if (log) Logger.Debug("结果: " + result);
+            return result;
         }
 
         public static CommandResult RunCmd(string command, int timeoutMs = 60000)

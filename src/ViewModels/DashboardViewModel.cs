@@ -240,9 +240,8 @@ namespace PrinterRepairAssistant.ViewModels
                 });
 
                 StatusMessage = $"体检完成：健康度 {report.HealthScore} 分，发现 {report.Issues.Count} 个问题";
-                // Reassigning LastReport repeats the assignment above, and OnScanFinished reads
-                // HealthScore, which was already updated in the dispatcher call.
-                LastReport = report;
+                // OnScanFinished reads HealthScore, which was already updated in the dispatcher
+                // call.
                 OnScanFinished();
             }
             catch (Exception ex)

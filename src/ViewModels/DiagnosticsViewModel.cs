@@ -178,7 +178,6 @@ namespace PrinterRepairAssistant.ViewModels
         private void Export(bool html)
         {
             StatusMessage = "正在生成报告...";
-            var full = true;
             // Server is captured on the calling thread before the background scan starts.
             var server = Server;
             System.Threading.Tasks.Task.Run(() =>
@@ -186,7 +185,7 @@ namespace PrinterRepairAssistant.ViewModels
                 try
                 {
                     var report = DiagnosticsEngine.Scan(server, null, System.Threading.CancellationToken.None);
-                    var file = ReportBuilder.Save(report, full, html);
+                    var file = ReportBuilder.Save(report, true, html);
                     UiDispatcher.Invoke(() =>
                     {
                         StatusMessage = "报告已导出: " + file;

@@ -183,8 +183,8 @@ namespace PrinterRepairAssistant.Core.Diagnostics
         {
             // Critical sorts first because it has the highest enum value, then lower risk, then
             // the category's enum order.
-            return list.OrderByDescending(i => (int)i.Severity)
-                       .ThenBy(i => (int)i.Risk)
+            return list.OrderByDescending(i => i.Severity)
+                       .ThenBy(i => i.Risk)
                        .ThenBy(i => i.Category).ToList();
         }
 

@@ -243,7 +243,7 @@ namespace PrinterRepairAssistant.Core.Knowledge
             string lower = text.ToLowerInvariant();
             foreach (var e in Entries
                 .Where(e => e.Keywords.Any(k => lower.IndexOf(k.ToLowerInvariant(), StringComparison.Ordinal) >= 0))
-                .OrderBy(e => (int)e.Risk))
+                .OrderBy(e => e.Risk))
                 result.Add(e);
             return result;
         }
