@@ -43,14 +43,14 @@ namespace PrinterRepairAssistant
 
             // Command-line modes are checked after the elevation prompt, so /check and /smoke run
             // with whatever rights the user chose; each exits when done.
-            if (SmokeRequested("/check"))
+            if (HasCommandLineFlag("/check"))
             {
                 RunFirewallCheck();
                 Application.Current.Shutdown();
                 return;
             }
 
-            if (SmokeRequested("/smoke"))
+            if (HasCommandLineFlag("/smoke"))
             {
                 await RunSmokeTestAsync().ConfigureAwait(true);
                 Application.Current.Shutdown();
@@ -64,7 +64,7 @@ namespace PrinterRepairAssistant
         /// Matches whole arguments case-insensitively; the first element of GetCommandLineArgs is
         /// the executable path, which never equals a flag.
         /// </summary>
-        private static bool SmokeRequested(string flag)
+        private static bool HasCommandLineFlag(string flag)
         {
             foreach (var arg in System.Environment.GetCommandLineArgs())
             {
@@ -116,8 +116,8 @@ namespace PrinterRepairAssistant
                 // Each check is looked up by ID and skipped with a warning if not registered;
                 // checks run synchronously because this mode has nothing else to do on the UI
                 // thread.
-                var item = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_BLANK_PASSWORD");
-                if (item == null)
+                var blankPasswordItem = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_BLANK_PASSWORD");
+                if (blankPasswordItem == null)
                 {
                     Logger.Warn("检测项 SHARE_BLANK_PASSWORD 未注册");
                 }
@@ -125,106 +125,106 @@ namespace PrinterRepairAssistant
                 {
                     // A null issue means the check found nothing to repair; otherwise the detail's
                     // newlines are flattened so it stays on one log line.
-                    var issue = item.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var blankPasswordIssue = blankPasswordItem.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     Logger.Info("SHARE_BLANK_PASSWORD: LimitBlankPasswordUse={0}，检测结果={1}",
                         PrinterRepairAssistant.Core.Repair.BlankPasswordShareRepair.CurrentValue(),
-                        issue == null ? "正常（无需修复）" : issue.Detail.Replace(System.Environment.NewLine, " | "));
+                        blankPasswordIssue == null ? "正常（无需修复）" : blankPasswordIssue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
 
-                var item2 = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_PASSWORD_PROTECTED");
-                if (item2 == null)
+                var passwordProtectedItem = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_PASSWORD_PROTECTED");
+                if (passwordProtectedItem == null)
                 {
                     Logger.Warn("检测项 SHARE_PASSWORD_PROTECTED 未注册");
                 }
                 else
                 {
-                    var issue2 = item2.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var passwordProtectedIssue = passwordProtectedItem.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     Logger.Info("SHARE_PASSWORD_PROTECTED: 密码保护={0}，检测结果={1}",
                         PrinterRepairAssistant.Core.Repair.PasswordProtectedSharingRepair.IsProtected() ? "已开启" : "已关闭",
-                        issue2 == null ? "正常（无需修复）" : issue2.Detail.Replace(System.Environment.NewLine, " | "));
+                        passwordProtectedIssue == null ? "正常（无需修复）" : passwordProtectedIssue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
 
-                var item3 = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_SMB1_PROTOCOL");
-                if (item3 == null)
+                var smb1Item = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_SMB1_PROTOCOL");
+                if (smb1Item == null)
                 {
                     Logger.Warn("检测项 SHARE_SMB1_PROTOCOL 未注册");
                 }
                 else
                 {
-                    var issue3 = item3.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var smb1Issue = smb1Item.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     Logger.Info("SHARE_SMB1_PROTOCOL: SMB1={0}，检测结果={1}",
                         PrinterRepairAssistant.Core.Repair.Smb1ProtocolRepair.IsEnabled() ? "已启用" : "未启用",
-                        issue3 == null ? "正常（无需修复）" : issue3.Detail.Replace(System.Environment.NewLine, " | "));
+                        smb1Issue == null ? "正常（无需修复）" : smb1Issue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
 
-                var item4 = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_NETWORK_LOGON_EVERYONE");
-                if (item4 == null)
+                var networkLogonItem = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_NETWORK_LOGON_EVERYONE");
+                if (networkLogonItem == null)
                 {
                     Logger.Warn("检测项 SHARE_NETWORK_LOGON_EVERYONE 未注册");
                 }
                 else
                 {
-                    var issue4 = item4.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var networkLogonIssue = networkLogonItem.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     Logger.Info("SHARE_NETWORK_LOGON_EVERYONE: Everyone={0}，检测结果={1}",
                         PrinterRepairAssistant.Core.Repair.NetworkLogonRightRepair.HasEveryone() ? "已包含" : "未包含",
-                        issue4 == null ? "正常（无需修复）" : issue4.Detail.Replace(System.Environment.NewLine, " | "));
+                        networkLogonIssue == null ? "正常（无需修复）" : networkLogonIssue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
 
-                var item5 = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_DENY_NETWORK_LOGON_GUEST");
-                if (item5 == null)
+                var denyGuestItem = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_DENY_NETWORK_LOGON_GUEST");
+                if (denyGuestItem == null)
                 {
                     Logger.Warn("检测项 SHARE_DENY_NETWORK_LOGON_GUEST 未注册");
                 }
                 else
                 {
-                    var issue5 = item5.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var denyGuestIssue = denyGuestItem.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     Logger.Info("SHARE_DENY_NETWORK_LOGON_GUEST: GuestSid={0}，Guest在拒绝列表={1}，检测结果={2}",
                         PrinterRepairAssistant.SystemApi.LsaApi.GuestSid,
                         PrinterRepairAssistant.Core.Repair.DenyNetworkLogonGuestRepair.GuestDenied() ? "是" : "否",
-                        issue5 == null ? "正常（无需修复）" : issue5.Detail.Replace(System.Environment.NewLine, " | "));
+                        denyGuestIssue == null ? "正常（无需修复）" : denyGuestIssue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
 
-                var item6 = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_LM_COMPAT_LEVEL");
-                if (item6 == null)
+                var lmCompatItem = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_LM_COMPAT_LEVEL");
+                if (lmCompatItem == null)
                 {
                     Logger.Warn("检测项 SHARE_LM_COMPAT_LEVEL 未注册");
                 }
                 else
                 {
-                    var issue6 = item6.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var lmCompatIssue = lmCompatItem.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     Logger.Info("SHARE_LM_COMPAT_LEVEL: 当前级别={0}，检测结果={1}",
                         PrinterRepairAssistant.Core.Repair.LmCompatibilityRepair.CurrentLevel(),
-                        issue6 == null ? "正常（无需修复）" : issue6.Detail.Replace(System.Environment.NewLine, " | "));
+                        lmCompatIssue == null ? "正常（无需修复）" : lmCompatIssue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
 
-                var item7 = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_NTLM_128BIT");
-                if (item7 == null)
+                var ntlmItem = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SHARE_NTLM_128BIT");
+                if (ntlmItem == null)
                 {
                     Logger.Warn("检测项 SHARE_NTLM_128BIT 未注册");
                 }
                 else
                 {
-                    var issue7 = item7.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var ntlmIssue = ntlmItem.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     // Values are shown as 8-digit hex, e.g. 0x20080000 as 20080000; a missing
                     // value logs as not set.
                     Logger.Info("SHARE_NTLM_128BIT: NtlmMinClientSec={0}，NtlmMinServerSec={1}，已128位={2}，检测结果={3}",
                         PrinterRepairAssistant.Core.Repair.NtlmMinSecRepair.MinSec("NtlmMinClientSec")?.ToString("X8") ?? "未设置",
                         PrinterRepairAssistant.Core.Repair.NtlmMinSecRepair.MinSec("NtlmMinServerSec")?.ToString("X8") ?? "未设置",
                         PrinterRepairAssistant.Core.Repair.NtlmMinSecRepair.Has128Bit() ? "是" : "否",
-                        issue7 == null ? "正常（无需修复）" : issue7.Detail.Replace(System.Environment.NewLine, " | "));
+                        ntlmIssue == null ? "正常（无需修复）" : ntlmIssue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
 
-                var item8 = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SYS_WINDOWS_UPDATE_OFF");
-                if (item8 == null)
+                var windowsUpdateItem = PrinterRepairAssistant.Core.Repair.RepairItemRegistry.Find("SYS_WINDOWS_UPDATE_OFF");
+                if (windowsUpdateItem == null)
                 {
                     Logger.Warn("检测项 SYS_WINDOWS_UPDATE_OFF 未注册");
                 }
                 else
                 {
-                    var issue8 = item8.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
+                    var windowsUpdateIssue = windowsUpdateItem.CheckAsync(new PrinterRepairAssistant.Core.RepairContext()).GetAwaiter().GetResult();
                     Logger.Info("SYS_WINDOWS_UPDATE_OFF: 已禁用={0}，检测结果={1}",
                         PrinterRepairAssistant.Core.Repair.WindowsUpdateDisableRepair.IsDisabled() ? "是" : "否",
-                        issue8 == null ? "正常（无需修复）" : issue8.Detail.Replace(System.Environment.NewLine, " | "));
+                        windowsUpdateIssue == null ? "正常（无需修复）" : windowsUpdateIssue.Detail.Replace(System.Environment.NewLine, " | "));
                 }
             }
             catch (System.Exception ex)

@@ -89,7 +89,7 @@ namespace PrinterRepairAssistant.Core.Repair
         /// True only when the value exists as a DWORD equal to target; a missing value never counts
         /// as matching, even where Windows would default to it.
         /// </summary>
-        private static bool GetBit(RegHive h, string path, string name, int target)
+        private static bool DwordEquals(RegHive h, string path, string name, int target)
         {
             int? cur = RegistryApi.GetDword(h, path, name);
             return cur.HasValue && cur.Value == target;
@@ -102,22 +102,22 @@ namespace PrinterRepairAssistant.Core.Repair
         /// </summary>
         public static bool IsFixed()
         {
-            return GetBit(RegHive.HKLM, PrintPath, RpcPrivacy, 0)
-                && GetBit(RegHive.HKLM, RpcPolicyPath, RpcNamedPipe, 1)
-                && GetBit(RegHive.HKLM, RpcPolicyPath, RpcProtocols, 7)
-                && GetBit(RegHive.HKLM, RpcPolicyPath, ForceKerberosForRpc, 1)
-                && GetBit(RegHive.HKLM, RpcPolicyPath, RpcAuthentication, 0);
+            return DwordEquals(RegHive.HKLM, PrintPath, RpcPrivacy, 0)
+                && DwordEquals(RegHive.HKLM, RpcPolicyPath, RpcNamedPipe, 1)
+                && DwordEquals(RegHive.HKLM, RpcPolicyPath, RpcProtocols, 7)
+                && DwordEquals(RegHive.HKLM, RpcPolicyPath, ForceKerberosForRpc, 1)
+                && DwordEquals(RegHive.HKLM, RpcPolicyPath, RpcAuthentication, 0);
         }
 
         public override Task<IssueItem> CheckAsync(RepairContext context)
         {
             // A null issue means nothing to report for this item.
             if (IsFixed()) return Task.FromResult<IssueItem>(null);
-            int? pv = RegistryApi.GetDword(RegHive.HKLM, RpcPolicyPath, RpcProtocols);
-            int? pn = RegistryApi.GetDword(RegHive.HKLM, RpcPolicyPath, RpcNamedPipe);
+            int? protocols = RegistryApi.GetDword(RegHive.HKLM, RpcPolicyPath, RpcProtocols);
+            int? namedPipe = RegistryApi.GetDword(RegHive.HKLM, RpcPolicyPath, RpcNamedPipe);
             return Task.FromResult<IssueItem>(Issue(Name,
-                "打印 RPC 兼容策略未完整配置（RpcProtocols=" + (pv.HasValue ? pv.Value.ToString("X") : "未设置")
-                + "，RpcUseNamedPipeProtocol=" + (pn.HasValue ? pn.Value.ToString() : "未设置")
+                "打印 RPC 兼容策略未完整配置（RpcProtocols=" + (protocols.HasValue ? protocols.Value.ToString("X") : "未设置")
+                + "，RpcUseNamedPipeProtocol=" + (namedPipe.HasValue ? namedPipe.Value.ToString() : "未设置")
                 + "）——Win11 22H2+ 服务端默认仅 RPC over TCP，会导致 Win10 客户端连接报 0x00000709。",
                 IssueSeverity.Warning));
         }
@@ -151,13 +151,13 @@ namespace PrinterRepairAssistant.Core.Repair
             bool icaclsOk = true;
 
             // ① Fixprint：RpcAuthnLevelPrivacyEnabled = 0
-            object beforeV = RegistryApi.GetValue(RegHive.HKLM, PrintPath, RpcPrivacy);
+            object beforePrivacy = RegistryApi.GetValue(RegHive.HKLM, PrintPath, RpcPrivacy);
             // Same backup pattern as SetRpcDword, but for the Print key, which SetRpcDword's fixed
             // policy path cannot reach.
             context.Session
                 .Add("RegistryValue", "注册表 HKLM\\SYSTEM\\CurrentControlSet\\Control\\Print:RpcAuthnLevelPrivacyEnabled")
                 .Set("hive", "HKLM").Set("path", PrintPath).Set("name", RpcPrivacy)
-                .Set("kind", RegKind.DWord).Set("value", beforeV).Set("existed", beforeV != null);
+                .Set("kind", RegKind.DWord).Set("value", beforePrivacy).Set("existed", beforePrivacy != null);
             RegistryApi.SetValue(RegHive.HKLM, PrintPath, RpcPrivacy, 0, RegKind.DWord);
             context.Report("已写入 " + RpcPrivacy + "=0");
 
@@ -173,21 +173,21 @@ namespace PrinterRepairAssistant.Core.Repair
                 .Set("undo", "icacls.exe \"" + DllPath + "\" /reset /C /Q");
             // Times out after 120000 ms, i.e. 2 minutes. The path is quoted because SystemRoot may
             // contain spaces.
-            var gr = ProcessRunner.Run("icacls.exe", "\"" + DllPath + "\" /grant \"administrators\":F", 120000, true, true);
+            var grant = ProcessRunner.Run("icacls.exe", "\"" + DllPath + "\" /grant \"administrators\":F", 120000, true, true);
             // A failed grant is logged and the remaining steps still run.
-            if (!gr.Success)
+            if (!grant.Success)
             {
-                Logger.Warn("win32spl.dll 授权失败: " + gr.All);
+                Logger.Warn("win32spl.dll 授权失败: " + grant.All);
                 icaclsOk = false;
             }
-            context.Report("win32spl.dll 授权" + (gr.Success ? "完成" : "失败（不影响其余步骤）"));
+            context.Report("win32spl.dll 授权" + (grant.Success ? "完成" : "失败（不影响其余步骤）"));
 
             // ④ 闪克：AddPrinterDrivers = 0
-            object beforeAD = RegistryApi.GetValue(RegHive.HKLM, AddDriverPath, AddDriverValue);
+            object beforeAddDrivers = RegistryApi.GetValue(RegHive.HKLM, AddDriverPath, AddDriverValue);
             context.Session
                 .Add("RegistryValue", "注册表 HKLM\\SYSTEM\\CurrentControlSet\\Control\\Print\\Providers\\LanMan Print Services\\Servers:AddPrinterDrivers")
                 .Set("hive", "HKLM").Set("path", AddDriverPath).Set("name", AddDriverValue)
-                .Set("kind", RegKind.DWord).Set("value", beforeAD).Set("existed", beforeAD != null);
+                .Set("kind", RegKind.DWord).Set("value", beforeAddDrivers).Set("existed", beforeAddDrivers != null);
             RegistryApi.SetValue(RegHive.HKLM, AddDriverPath, AddDriverValue, 0, RegKind.DWord);
             context.Report("已写入 AddPrinterDrivers=0");
 
@@ -204,7 +204,7 @@ namespace PrinterRepairAssistant.Core.Repair
             bool ok = IsFixed() && icaclsOk;
             return Task.FromResult(ok
                 ? Done("已修复共享打印连接（RPC 隐私级别=0、命名管道=1、RpcProtocols=7、Kerberos=1、认证=0、win32spl.dll 已授权、AddPrinterDrivers=0、Spooler 已重启" + (spooler ? "" : "失败，请手动重启") + "）。主机和每台客户端都执行后重新连接打印机", false)
-                : Failed("部分步骤未生效（icacls=" + gr.Success.ToString() + "），请以管理员运行后重试"));
+                : Failed("部分步骤未生效（icacls=" + grant.Success.ToString() + "），请以管理员运行后重试"));
         }
     }
 }

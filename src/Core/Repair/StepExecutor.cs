@@ -289,19 +289,19 @@ namespace PrinterRepairAssistant.Core.Repair
                         state.Applied = true;
                         break;
                     }
-                    string chk = @"$ErrorActionPreference='SilentlyContinue'
+                    string checkScript = @"$ErrorActionPreference='SilentlyContinue'
 $s = Get-SmbShare -Name 'print$'
 if (-not $s) { 'MISSING'; exit }
 $a = Get-SmbShareAccess -Name 'print$' | Where-Object { $_.AccountName -match 'Everyone|所有人' -and $_.AccessRight -match 'Read|Full' }
 if ($a) { 'SHAOK' } else { 'NOEVERYONE' }
 ";
-                    string cout = ProcessRunner.RunPowerShell(chk, 60000).Output ?? string.Empty;
+                    string checkOutput = ProcessRunner.RunPowerShell(checkScript, 60000).Output ?? string.Empty;
                     state.Expect = "已放行";
                     // Empty output is treated as satisfied rather than failed. MISSING is tested
                     // before NOEVERYONE, and anything else, such as SHAOK, counts as allowed.
-                    if (string.IsNullOrWhiteSpace(cout)) { state.Actual = "无法判定"; state.Applied = true; break; }
-                    if (cout.IndexOf("MISSING", StringComparison.OrdinalIgnoreCase) >= 0) { state.Actual = "print$ 共享不存在"; state.Applied = false; break; }
-                    if (cout.IndexOf("NOEVERYONE", StringComparison.OrdinalIgnoreCase) >= 0) { state.Actual = "Everyone 无读权限"; state.Applied = false; break; }
+                    if (string.IsNullOrWhiteSpace(checkOutput)) { state.Actual = "无法判定"; state.Applied = true; break; }
+                    if (checkOutput.IndexOf("MISSING", StringComparison.OrdinalIgnoreCase) >= 0) { state.Actual = "print$ 共享不存在"; state.Applied = false; break; }
+                    if (checkOutput.IndexOf("NOEVERYONE", StringComparison.OrdinalIgnoreCase) >= 0) { state.Actual = "Everyone 无读权限"; state.Applied = false; break; }
                     state.Actual = "已放行"; state.Applied = true;
                     break;
                 }
@@ -631,7 +631,7 @@ if ($a) { 'SHAOK' } else { 'NOEVERYONE' }
                     case "printdrivershare":
                     {
                         // 放行 print$ 驱动共享与本地 drivers 目录：已安装打印机时客户端会从此下载驱动
-                        string psDriv = @"$ErrorActionPreference='SilentlyContinue'
+                        string grantScript = @"$ErrorActionPreference='SilentlyContinue'
 $path = ""$env:WINDIR\System32\spool\drivers""
 if (-not (Get-SmbShare -Name 'print$' -ErrorAction SilentlyContinue)) {
   New-SmbShare -Name 'print$' -Path $path -ReadAccess Everyone | Out-Null
@@ -640,9 +640,9 @@ if (-not (Get-SmbShare -Name 'print$' -ErrorAction SilentlyContinue)) {
 }
 icacls $path /grant *S-1-1-0:(OI)(CI)(RX) /T /C /Q | Out-Null
 ";
-                        CommandResult rdriv = ProcessRunner.RunPowerShell(psDriv, 180000);
+                        CommandResult grantResult = ProcessRunner.RunPowerShell(grantScript, 180000);
                         // Failure is only logged. The step still returns true.
-                        if (!rdriv.Success) Logger.Warn("放行 print$ 驱动共享未成功: " + rdriv.Output);
+                        if (!grantResult.Success) Logger.Warn("放行 print$ 驱动共享未成功: " + grantResult.Output);
                         context.Report("已放行 print$ 驱动共享与 drivers 目录读权限");
                         return true;
                     }
