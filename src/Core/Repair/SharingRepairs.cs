@@ -309,7 +309,7 @@ namespace PrinterRepairAssistant.Core.Repair
         /// <summary>Everyone(S-1-1-0) 是否已拥有 SeNetworkLogonRight。</summary>
         public static bool HasEveryone()
         {
-            return LsaApi.HasRight("S-1-1-0", "SeNetworkLogonRight");
+            return LsaApi.HasRight(LsaApi.EveryoneSid, LsaApi.RightNetworkLogon);
         }
 
         public override Task<IssueItem> CheckAsync(RepairContext context)
@@ -317,7 +317,7 @@ namespace PrinterRepairAssistant.Core.Repair
             if (HasEveryone()) return Task.FromResult<IssueItem>(null);
             // This lists Everyone's other rights only for the detail text. An empty list is shown
             // as （无）.
-            var rights = LsaApi.GetRights("S-1-1-0");
+            var rights = LsaApi.GetRights(LsaApi.EveryoneSid);
             var shares = SafeShares().Where(IsRealShare).ToList();
             var guestActive = LocalAccountApi.IsAccountActive("guest");
             bool guestOn = guestActive == true;
@@ -348,9 +348,9 @@ namespace PrinterRepairAssistant.Core.Repair
             // The backup entry is added before the LSA call, so a partial change still has a
             // rollback record.
             context.Session.Add("LsaRight", "用户权限 从网络访问此计算机 → Everyone")
-                .Set("sid", "S-1-1-0").Set("right", "SeNetworkLogonRight").Set("existed", false);
+                .Set("sid", LsaApi.EveryoneSid).Set("right", LsaApi.RightNetworkLogon).Set("existed", false);
             context.Report("正在以管理员身份把 Everyone 加入「从网络访问此计算机」...");
-            bool ok = LsaApi.AddRight("S-1-1-0", "SeNetworkLogonRight");
+            bool ok = LsaApi.AddRight(LsaApi.EveryoneSid, LsaApi.RightNetworkLogon);
             BackupManager.Save(context.Session);
             // AddRight's return value alone is not trusted. The right is queried again to confirm
             // it is now held.

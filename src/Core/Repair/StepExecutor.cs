@@ -211,7 +211,7 @@ namespace PrinterRepairAssistant.Core.Repair
                 }
                 case "denynetworklogonguest":
                 {
-                    bool has = LsaApi.HasRight(LsaApi.GuestSid, "SeDenyNetworkLogonRight");
+                    bool has = LsaApi.HasRight(LsaApi.GuestSid, LsaApi.RightDenyNetworkLogon);
                     state.Description = "Guest 不在「拒绝从网络访问」列表";
                     state.Actual = has ? "在拒绝列表" : "不在";
                     state.Expect = "不在";
@@ -539,14 +539,14 @@ if ($a) { 'SHAOK' } else { 'NOEVERYONE' }
 
                     case "denynetworklogonguest":
                     {
-                        bool had = LsaApi.HasRight(LsaApi.GuestSid, "SeDenyNetworkLogonRight");
+                        bool had = LsaApi.HasRight(LsaApi.GuestSid, LsaApi.RightDenyNetworkLogon);
                         session.Add("LsaRight", "拒绝从网络访问 - Guest")
-                               .Set("sid", LsaApi.GuestSid).Set("right", "SeDenyNetworkLogonRight")
+                               .Set("sid", LsaApi.GuestSid).Set("right", LsaApi.RightDenyNetworkLogon)
                                .Set("existed", had);
                         bool ok = true;
                         // The right is removed only if Guest currently has it. Otherwise the step
                         // succeeds without a change.
-                        if (had) ok = LsaApi.RemoveRight(LsaApi.GuestSid, "SeDenyNetworkLogonRight");
+                        if (had) ok = LsaApi.RemoveRight(LsaApi.GuestSid, LsaApi.RightDenyNetworkLogon);
                         context.Report("已从「拒绝从网络访问」移除 Guest");
                         return ok;
                     }
@@ -594,12 +594,12 @@ if ($a) { 'SHAOK' } else { 'NOEVERYONE' }
                             // registry key before it is changed.
                             session.Add("RegistryValue", "网络位置 " + (string.IsNullOrEmpty(e.Name) ? e.Id : e.Name) + " 类别")
                                    .Set("hive", "HKLM")
-                                   .Set("path", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\NetworkList\Profiles\" + e.Id)
+                                   .Set("path", NetworkProfileApi.ProfilesPath + "\\" + e.Id)
                                    .Set("name", "Category").Set("kind", RegKind.DWord)
                                    .Set("value", e.Category).Set("existed", true);
                             // The count includes only profiles whose SetCategory call returned
                             // true.
-                            if (NetworkProfileApi.SetCategory(e.Id, 1)) changed++;
+                            if (NetworkProfileApi.SetCategory(e.Id, NetworkProfileApi.CategoryPrivate)) changed++;
                         }
                         // On systems newer than Win7, PowerShell also switches any remaining
                         // Public connection profiles. Its result is not checked and does not
