@@ -14,7 +14,7 @@ using PrinterRepairAssistant.Utils;
 
 namespace PrinterRepairAssistant.ViewModels
 {
-    /// <summary>「功能2 共享打印机修复」：贴报错 → 命中错误码/套餐 → 逐项执行。</summary>
+    /// <summary>「共享打印机修复」：贴报错 → 命中错误码/套餐 → 逐项执行。</summary>
     public class ShareRepairViewModel : RepairPageViewModel
     {
         private string _errorInput;

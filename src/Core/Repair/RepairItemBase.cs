@@ -4,7 +4,7 @@ namespace PrinterRepairAssistant.Core.Repair
 {
     /// <summary>
     /// 自定义（复杂）修复项的基类。简单项请使用 KnowledgeRepair + 知识库 + RepairItemRegistry，
-    /// 见 RepairEngine.cs / RepairItemRegistry.cs 文件头注释。
+    /// 见 RepairItemRegistry.cs 文件头注释。
     /// </summary>
     public abstract class RepairItemBase : IRepairItem
     {

@@ -8,7 +8,7 @@ namespace PrinterRepairAssistant.Core.Repair
     /// <summary>修复项注册表。集中维护「新增一个修复项需要改的地方」。</summary>
     /// <remarks>
     /// 【新增一个知识库驱动的修复项（推荐）】
-    ///   1. 向 Knowledge/error_codes.json 写一条错误码条目（Id / Category / Risk / Steps），
+    ///   1. 向 Data/ErrorCodes.xml 写一条错误码条目（id / category / risk / Steps），
     ///      无需写代码 → 会被下面的 Build() 自动包装成 KnowledgeRepair。
     ///
     /// 【新增一个自定义（复杂）修复项】
