@@ -84,7 +84,7 @@ namespace PrinterRepairAssistant
             {
                 // Allows up to 180000 ms (three minutes) because listing every rule verbosely can
                 // be slow.
-                var result = PrinterRepairAssistant.Utils.ProcessRunner.Run(
+                var result = ProcessRunner.Run(
                     "netsh.exe", "advfirewall firewall show rule name=all verbose", 180000,
                     true, false);
                 // OutputLength is -1 when no output was captured, separating that case from empty
@@ -97,7 +97,7 @@ namespace PrinterRepairAssistant
                 // A failure to save the dump is ignored so the rest of the diagnostics still runs.
                 try
                 {
-                    var dump = System.IO.Path.Combine(PrinterRepairAssistant.Utils.AppPaths.Logs, "netsh_dump.txt");
+                    var dump = System.IO.Path.Combine(AppPaths.Logs, "netsh_dump.txt");
                     System.IO.File.WriteAllText(dump, result.Output ?? string.Empty, System.Text.Encoding.UTF8);
                     Logger.Info("原始输出已保存: " + dump);
                 }

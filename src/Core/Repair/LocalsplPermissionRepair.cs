@@ -66,7 +66,7 @@ namespace PrinterRepairAssistant.Core.Repair
 
         public override Task<RepairOutcome> RepairAsync(RepairContext context)
         {
-            if (!PrinterRepairAssistant.Utils.AdminHelper.IsAdministrator())
+            if (!AdminHelper.IsAdministrator())
                 return Task.FromResult(Failed("修复系统文件权限需要管理员权限：请右键以「管理员身份运行」本程序后再执行"));
             EnsureSession(context);
             context.Session.Add("Command", "修复 localspl.dll 权限")

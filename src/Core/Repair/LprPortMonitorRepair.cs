@@ -35,7 +35,7 @@ namespace PrinterRepairAssistant.Core.Repair
         public static bool IsEnabled()
         {
             // A timeout of 120000 ms is 2 minutes; DISM-based queries can be slow.
-            var r = PrinterRepairAssistant.Utils.ProcessRunner.RunPowerShell(
+            var r = ProcessRunner.RunPowerShell(
                 "Get-WindowsOptionalFeature -Online -FeatureName " + Feature + " | Select-Object -ExpandProperty State", 120000);
             // Any PowerShell failure is treated as not enabled, so CheckAsync then reports the
             // feature as missing.
@@ -55,7 +55,7 @@ namespace PrinterRepairAssistant.Core.Repair
         public override Task<RepairOutcome> RepairAsync(RepairContext context)
         {
             // Returns before a session is created, so nothing is recorded without elevation.
-            if (!PrinterRepairAssistant.Utils.AdminHelper.IsAdministrator())
+            if (!AdminHelper.IsAdministrator())
                 return Task.FromResult(Failed("启用 Windows 功能需要管理员权限：请右键以「管理员身份运行」本程序后再执行"));
             EnsureSession(context);
             // The undo command is recorded before the change is made, so a rollback entry exists
@@ -64,7 +64,7 @@ namespace PrinterRepairAssistant.Core.Repair
                 .Set("undo", "powershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"Disable-WindowsOptionalFeature -Online -FeatureName " + Feature + " -NoRestart\"");
             context.Report("正在启用 LPR 端口监视器功能...");
             // -All also enables parent features; the 300000 ms timeout is 5 minutes.
-            var r = PrinterRepairAssistant.Utils.ProcessRunner.RunPowerShell(
+            var r = ProcessRunner.RunPowerShell(
                 "Enable-WindowsOptionalFeature -Online -FeatureName " + Feature + " -NoRestart -All", 300000);
             BackupManager.Save(context.Session);
             // Success is confirmed by querying the feature again, not by the exit status alone.
